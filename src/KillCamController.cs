@@ -343,7 +343,7 @@ namespace KillCam
             if (!Config.Enabled.Value || victimHandler == null) { return; }
 
             var meta = Combat.BuildKillMetadata(victimHandler);
-            bool shouldOpen = ShouldTriggerAutoOverlay(meta, out ReplayViewMode desired);
+            bool shouldOpen = ShouldTriggerAutoOverlay(meta, RoundsCompat.GetPlayerFromHealthHandler(victimHandler), out ReplayViewMode desired);
 
             // A newer death replaces the queued one unless the queued kill decides the match, or
             // decides the round while the new one does not decide the match. For example, a
@@ -409,7 +409,7 @@ namespace KillCam
             }
         }
 
-        private bool ShouldTriggerAutoOverlay(KillEventMetadata meta, out ReplayViewMode mode)
+        private bool ShouldTriggerAutoOverlay(KillEventMetadata meta, Player victim, out ReplayViewMode mode)
         {
             // The mode is Theater for deciding kills when preferred, even when the method returns
             // false, so callers that store it get the same value.
@@ -431,9 +431,10 @@ namespace KillCam
                 case TriggerMode.SmartAuto:
                 default:
                     // Smart mode opens for deciding kills or the local player's death, and
-                    // otherwise only once one team or none remains alive.
+                    // otherwise only once one team or none remains alive. The victim is not yet
+                    // marked dead while the death prefix runs, so it is left out of the count.
                     if (decider || meta.IsLocalVictim) { return true; }
-                    int teamsAlive = RoundsCompat.CountAliveTeams(null);
+                    int teamsAlive = RoundsCompat.CountAliveTeams(victim);
                     return teamsAlive <= 1;
             }
         }
