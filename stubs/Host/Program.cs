@@ -86,6 +86,7 @@ public static class Program
                 EngineLoop.QueueMouse(EventType.MouseUp, F(a[3]), F(a[4]));
                 break;
             case "screen":
+                Console.WriteLine($"[Screen] {EngineLoop.LastScreen.Count} controls");
                 foreach (string control in EngineLoop.LastScreen) Console.WriteLine(control);
                 break;
             case "start": GM_ArmsRace.instance.DoStartGame(); break;
