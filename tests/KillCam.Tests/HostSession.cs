@@ -66,16 +66,17 @@ public sealed class HostSession : IDisposable
         return false;
     }
 
-    /// <summary>The click command for the control of that kind whose text is exactly this.</summary>
+    /// <summary>The click command for the topmost control of that kind whose text is exactly this.</summary>
     public string ClickOn(string text, string kind = "Button")
     {
         (float x, float y, float w, float h) = RectOf(text, kind);
         return FormattableString.Invariant($"click {x + w / 2} {y + h / 2}");
     }
 
+    /// <summary>The rect of the topmost (last drawn) control of that kind with exactly this text.</summary>
     public (float X, float Y, float W, float H) RectOf(string text, string kind = "Button")
     {
-        foreach (string line in Screen)
+        foreach (string line in Screen.Reverse())
         {
             var m = Regex.Match(line, @"^(\w+) \(([-\d.]+), ([-\d.]+), ([-\d.]+), ([-\d.]+)\) ?(.*)$");
             if (m.Groups[1].Value == kind && m.Groups[6].Value == text)
