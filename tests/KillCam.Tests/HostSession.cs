@@ -14,10 +14,12 @@ public sealed class HostSession : IDisposable
     private static readonly string Root = FindRoot(AppContext.BaseDirectory);
     private readonly Process _process;
     private readonly StringBuilder _log = new();
+    private readonly bool _ownsGameDir;
 
     /// <summary>Starts the host; a config text given here is put in place before it starts.</summary>
     public HostSession(string args = "", string? config = null, string? gameDir = null)
     {
+        _ownsGameDir = gameDir == null;
         GameDir = gameDir ?? Directory.CreateTempSubdirectory("killcam-").FullName;
         if (config != null)
         {
@@ -101,6 +103,7 @@ public sealed class HostSession : IDisposable
     {
         if (!_process.HasExited) _process.Kill(true);
         _process.Dispose();
+        if (_ownsGameDir) Directory.Delete(GameDir, true);
     }
 
     private string ReadLine()
