@@ -60,11 +60,8 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => o != null;
-
         public override bool Equals(object other) => other is Object o ? this == o : false;
         public override int GetHashCode() => _id;
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object

@@ -187,9 +187,9 @@ namespace UnityEngine
         public static Camera main => GameObject.All.Select(go => go.GetComponent<Camera>())
             .FirstOrDefault(c => c != null && c.isActiveAndEnabled);
 
-        public Color backgroundColor { get; set; } = new Color(0.1f, 0.1f, 0.12f, 1f);
+        private static readonly Color Background = new Color(0.1f, 0.1f, 0.12f, 1f);
         /// <summary>Half the picture's height in world units.</summary>
-        public float orthographicSize { get; set; } = 20f;
+        private const float OrthographicSize = 20f;
 
         /// <summary>Draws the scene into a screen-sized texture and hands it to OnRenderImage.</summary>
         internal void Render()
@@ -202,8 +202,8 @@ namespace UnityEngine
 
             byte[] px = _target.Pixels;
             int w = _target.width, h = _target.height;
-            Fill(px, w, 0, 0, w, h, backgroundColor);
-            float pixelsPerUnit = h / (2f * orthographicSize);
+            Fill(px, w, 0, 0, w, h, Background);
+            float pixelsPerUnit = h / (2f * OrthographicSize);
             Vector3 eye = transform.position;
             foreach (GameObject go in GameObject.All.ToArray())
             {

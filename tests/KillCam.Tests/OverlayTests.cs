@@ -33,6 +33,7 @@ public class OverlayTests
         host.Do("frames 30");
         Assert.Equal(held, VideoFrame(host));
         Assert.Contains("Label (1129, 17, 96, 26) PAUSED", host.Screen);
+        Assert.Contains("Button (884, 285, 44, 20) PLAY", host.Screen);
 
         foreach (string next in new[] { "0.25x", "0.50x", "1.00x", "RAMP" })
         {

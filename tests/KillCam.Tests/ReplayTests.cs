@@ -89,7 +89,8 @@ public class ReplayTests
         Assert.StartsWith("ROUND KILLCAM  PLAYER 2 RING-OUT | 1.00x | ROUND DECIDER | RING-OUT | KILLCAM", Kill("fall 2"));
         Assert.StartsWith("KILLCAM  PLAYER 2 (SELF-KO) | 1.00x | SELF-KO | KILLCAM", Kill("hit 2 2 100"));
         Assert.Contains("1.00x | OVERKILL | LONGSHOT | REVENGE | KILLCAM", Kill("hit 2 1 150"));
-        Assert.Contains("1.00x | ROUND DECIDER | LONGSHOT | CLUTCH | KILLCAM", Kill("hit 2 1 80", "hit 1 2 100"));
+        Assert.EndsWith("1.00x | ROUND DECIDER | LONGSHOT | CLUTCH | KILLCAM | DMG 100   DIST 20.0m   KILLER HP 20%   LAST CARD Big Bullet",
+            Kill("card 1 Big Bullet", "hit 2 1 80", "hit 1 2 100"));
 
         using var final = new HostSession("--points 1 --rounds 1");
         final.Do("frames 30", "start", "battle", "frames 60", "hit 1 2 100", "frames 40");
