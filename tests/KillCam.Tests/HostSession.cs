@@ -52,9 +52,15 @@ public sealed class HostSession : IDisposable
         foreach (string c in commands.Append("screen")) _process.StandardInput.WriteLine(c);
         string line;
         while (!(line = ReadLine()).StartsWith("[Screen] ")) _log.AppendLine(line);
-        int count = int.Parse(line.Split(' ')[1]);
-        Screen = Enumerable.Range(0, count).Select(_ => ReadLine()).ToArray();
-        return Screen;
+        var screen = new List<string>();
+        for (int count = int.Parse(line.Split(' ')[1]); screen.Count < count;)
+        {
+            // The file opener, a child process, may write its line in the middle of a screen.
+            line = ReadLine();
+            if (line.StartsWith('[')) _log.AppendLine(line);
+            else screen.Add(line);
+        }
+        return Screen = screen.ToArray();
     }
 
     /// <summary>Runs frames, a screen at a time, until the screen or the log shows the text.</summary>
