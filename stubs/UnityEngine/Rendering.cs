@@ -5,6 +5,7 @@
  * encoding handed on to StbImageWriteSharp.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using StbImageWriteSharp;
@@ -184,8 +185,10 @@ namespace UnityEngine
         private RenderTexture _target;
 
         /// <summary>The first enabled camera, standing in for the one tagged MainCamera.</summary>
-        public static Camera main => GameObject.All.Select(go => go.GetComponent<Camera>())
-            .FirstOrDefault(c => c != null && c.isActiveAndEnabled);
+        public static Camera main => Enabled.FirstOrDefault();
+
+        internal static IEnumerable<Camera> Enabled =>
+            GameObject.All.Select(go => go.GetComponent<Camera>()).Where(c => c != null && c.isActiveAndEnabled);
 
         private static readonly Color Background = new Color(0.1f, 0.1f, 0.12f, 1f);
         /// <summary>Half the picture's height in world units.</summary>

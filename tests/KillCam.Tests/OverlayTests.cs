@@ -1,5 +1,3 @@
-using System.Globalization;
-
 namespace KillCam.Tests;
 
 public class OverlayTests
