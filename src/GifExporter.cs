@@ -197,6 +197,7 @@ namespace KillCam
 
             RenderTexture scratchRt = null;
             Texture2D scratchTex = null;
+            bool captureDone = false;
             try
             {
                 scratchRt = new RenderTexture(exportW, exportH, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default);
@@ -241,11 +242,14 @@ namespace KillCam
                         yield return null;
                     }
                 }
+                captureDone = true;
             }
             finally
             {
                 // Runs even if a readback throws, so the scratch GPU resources are freed and the
-                // recorder's lock is cleared on every path out of the capture loop.
+                // recorder's lock is cleared on every path out of the capture loop. A capture that
+                // did not finish also ends the export and reports it, so later exports are not
+                // refused.
                 if (scratchTex != null)
                 {
                     UnityEngine.Object.Destroy(scratchTex);
@@ -256,6 +260,11 @@ namespace KillCam
                     UnityEngine.Object.Destroy(scratchRt);
                 }
                 _recorder.IsExportLockActive = false;
+                if (!captureDone)
+                {
+                    _isExporting = false;
+                    onError?.Invoke("GIF capture was interrupted.");
+                }
             }
 
             string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");

@@ -460,8 +460,10 @@ namespace KillCam
             // The hit area reaches 4 px above and below the 10 px bar, making the bar easier to
             // grab.
             Rect scrubHitArea = new Rect(scrubRect.x, scrubRect.y - 4f, scrubRect.width, scrubberH + 8f);
+            // The bar and the buttons fade with the rest of the window.
+            float a = _ctrl.OverlayFadeAlpha;
 
-            GUI.color = new Color(0.18f, 0.21f, 0.28f, 0.95f);
+            GUI.color = new Color(0.18f, 0.21f, 0.28f, 0.95f * a);
             GUI.DrawTexture(scrubRect, _texWhite);
 
             if (!clip.Meta.IsManualClip && clip.FrameCount > 1)
@@ -476,7 +478,7 @@ namespace KillCam
                 // 0.7 and a radius of 0.075 it spans 0.625 to about 0.749.
                 float hotEnd = Mathf.Clamp01(impactNorm + safeRadius * 0.65f);
 
-                GUI.color = new Color(0.95f, 0.24f, 0.28f, 0.35f);
+                GUI.color = new Color(0.95f, 0.24f, 0.28f, 0.35f * a);
                 GUI.DrawTexture(new Rect(scrubRect.x + scrubRect.width * hotStart, scrubRect.y, scrubRect.width * (hotEnd - hotStart), scrubberH), _texWhite);
             }
 
@@ -484,18 +486,18 @@ namespace KillCam
             // clip gives 0.5. A single-frame clip stays at 0, avoiding a division by zero.
             float normCursor = clip.FrameCount <= 1 ? 0f : Mathf.Clamp01((float)_ctrl.PlaybackCursor / (clip.FrameCount - 1));
 
-            GUI.color = accent;
+            GUI.color = new Color(accent.r, accent.g, accent.b, a);
             GUI.DrawTexture(new Rect(scrubRect.x, scrubRect.y, scrubRect.width * normCursor, scrubberH), _texWhite);
 
             if (!clip.Meta.IsManualClip)
             {
                 float impactPx = scrubRect.x + scrubRect.width * clip.NormalizedImpactPosition;
-                GUI.color = new Color(1f, 0.25f, 0.25f, 1f);
+                GUI.color = new Color(1f, 0.25f, 0.25f, a);
                 GUI.DrawTexture(new Rect(impactPx - 1.5f, scrubRect.y - 2, 3f, scrubberH + 4f), _texWhite);
             }
 
             float thumbX = scrubRect.x + scrubRect.width * normCursor;
-            GUI.color = Color.white;
+            GUI.color = new Color(1f, 1f, 1f, a);
             GUI.DrawTexture(new Rect(thumbX - 2f, scrubRect.y - 2f, 4f, scrubberH + 4f), _texWhite);
 
             // A left press inside the hit area starts scrubbing and jumps the cursor there. Drags
@@ -523,7 +525,7 @@ namespace KillCam
                     e.Use();
                 }
             }
-            GUI.color = Color.white;
+            GUI.color = new Color(1f, 1f, 1f, a);
 
             // ------- Buttons -------
             float rowY = scrubRect.yMax + 4f;

@@ -643,9 +643,8 @@ namespace KillCam
         /// <summary>True when the local human is the one selecting a card right now.</summary>
         public static bool IsLocalPlayerPickingCard()
         {
-            // Offline, every active pick counts as local. Online, pickrID is compared with both
-            // the player id and the team id, and a player matching either that is also locally
-            // owned makes this return true.
+            // Offline, every active pick counts as local. Online, pickrID is compared with the
+            // player id, and a matching player that is also locally owned makes this return true.
             try
             {
                 CardChoice cc = CardChoice.instance;
@@ -659,7 +658,7 @@ namespace KillCam
                     return true;
                 }
 
-                int pickerTeam = cc.pickrID;
+                int pickerId = cc.pickrID;
                 PlayerManager pm = PlayerManager.instance;
                 if (pm != null && pm.players != null)
                 {
@@ -670,7 +669,7 @@ namespace KillCam
                             continue;
                         }
 
-                        if (GetPlayerId(p) == pickerTeam || GetTeamId(p) == pickerTeam)
+                        if (GetPlayerId(p) == pickerId)
                         {
                             if (IsLocalPlayer(p))
                             {
