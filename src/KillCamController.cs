@@ -9,8 +9,6 @@
  * clip.
  */
 using System;
-using BepInEx;
-using Photon.Pun;
 using UnityEngine;
 
 namespace KillCam

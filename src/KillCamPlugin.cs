@@ -3,7 +3,6 @@
  * Harmony patches and creating one persistent controller host. A sceneLoaded handler repeats the
  * host check after every scene change and asks the recorder to reattach its camera.
  */
-using System;
 using BepInEx;
 using HarmonyLib;
 using KillCam.Patches;

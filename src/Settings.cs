@@ -2,11 +2,6 @@
  * Enumerations of the option choices for image quality, replay playback speed, view layout and
  * picture-in-picture corner placement.
  */
-using System;
-using BepInEx;
-using BepInEx.Configuration;
-using UnityEngine;
-
 namespace KillCam
 {
     public enum QualityPreset

@@ -1,14 +1,6 @@
 /*
  * Declares the replay trigger choices as a plain enum with no logic.
  */
-using BepInEx;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.SceneManagement;
-using ExitGames.Client.Photon;
-using Photon.Pun;
-using Photon.Realtime;
-
 namespace KillCam
 {
     /// <summary>

@@ -24,10 +24,3 @@ namespace Photon.Realtime
         public string NickName { get; set; }
     }
 }
-
-namespace ExitGames.Client.Photon
-{
-    public class Hashtable : System.Collections.Hashtable
-    {
-    }
-}
