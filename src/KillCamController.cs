@@ -110,7 +110,7 @@ namespace KillCam
 
             _unboundIntegrated = true;
             RoundsCompat.TryIntegrateUnboundLib(
-                "com.ralsatia.rounds.killcam",
+                KillCamPlugin.PluginGuid,
                 () => IsSettingsOpen = !IsSettingsOpen,
                 NotifyLifecycleEvent);
         }
