@@ -270,14 +270,14 @@ namespace KillCam
             float aspect = Mathf.Clamp(srcWidth / (float)srcHeight, 1f, 2.8f);
             int desiredWidth = Mathf.Clamp(Mathf.RoundToInt(desiredHeight * aspect), 320, 1280);
             desiredWidth &= ~1;
-            int w = desiredHeight & ~1;
+            int evenHeight = desiredHeight & ~1;
             int desiredCapacity = Mathf.Clamp(Mathf.RoundToInt(desiredDuration * desiredFps), 24, 180);
 
             // Comparing against the last applied settings catches config changes even when the
             // buffer size stays the same.
             bool dirty = _live.Slots == null
                 || _live.Width != desiredWidth
-                || _live.Height != w
+                || _live.Height != evenHeight
                 || _live.Capacity != desiredCapacity
                 || _configuredHeight != desiredHeight
                 || _configuredFps != desiredFps
@@ -292,10 +292,10 @@ namespace KillCam
             _captureInterval = 1f / Mathf.Max(10, desiredFps);
 
             if (!dirty) return;
-            _live.Allocate(desiredCapacity, desiredWidth, w);
+            _live.Allocate(desiredCapacity, desiredWidth, evenHeight);
             // Both rings get equal sizes so that later swaps need no reallocation.
             if (!_isFrozenLockedByExport)
-                _frozen.Allocate(desiredCapacity, desiredWidth, w);
+                _frozen.Allocate(desiredCapacity, desiredWidth, evenHeight);
         }
 
         public void Dispose()

@@ -514,7 +514,7 @@ namespace KillCam
             // split, and the loop ends early when none can.
             while (boxes.Count < 256)
             {
-                int maxWeightedRange = -1;
+                int splitIndex = -1;
                 long maxScore = -1;
                 for (int i = 0; i < boxes.Count; i++)
                 {
@@ -524,18 +524,18 @@ namespace KillCam
                         if (score > maxScore)
                         {
                             maxScore = score;
-                            maxWeightedRange = i;
+                            splitIndex = i;
                         }
                     }
                 }
-                if (maxWeightedRange < 0) break;
+                if (splitIndex < 0) break;
 
-                ColorBox extracted = boxes[maxWeightedRange];
+                ColorBox extracted = boxes[splitIndex];
                 // The left half replaces the parent in place and the right half is appended. Both
                 // index into the same bins list, which Split sorts only within the parent's range,
                 // so other boxes stay valid.
                 extracted.Split(bins, out ColorBox left, out ColorBox right);
-                boxes[maxWeightedRange] = left;
+                boxes[splitIndex] = left;
                 boxes.Add(right);
             }
 

@@ -258,7 +258,7 @@ namespace KillCam
 
             // The banner title uses the accent, which may be gold. killerNameHex keeps the
             // killer's own colour for the name itself.
-            string killerHex = ColorUtility.ToHtmlStringRGB(accent);
+            string accentHex = ColorUtility.ToHtmlStringRGB(accent);
             string killerNameHex = ColorUtility.ToHtmlStringRGB(clip.Meta.KillerColor);
             string victimHex = ColorUtility.ToHtmlStringRGB(clip.Meta.VictimColor);
 
@@ -267,13 +267,13 @@ namespace KillCam
             // plain killer ▸ victim line. A clip flagged both manual and self-kill shows the
             // manual form.
             if (clip.Meta.IsManualClip)
-                eventString = $"<color=#{killerHex}>{clip.Meta.PrimaryBannerTitle}</color>  <color=#AAB4C4>// {clip.Meta.VictimName}</color>";
+                eventString = $"<color=#{accentHex}>{clip.Meta.PrimaryBannerTitle}</color>  <color=#AAB4C4>// {clip.Meta.VictimName}</color>";
             else if (clip.Meta.IsSelfKill)
-                eventString = $"<color=#{killerHex}>{clip.Meta.PrimaryBannerTitle}</color>  <color=#{victimHex}>{clip.Meta.VictimName}</color> <color=#9AA4B2>(SELF-KO)</color>";
+                eventString = $"<color=#{accentHex}>{clip.Meta.PrimaryBannerTitle}</color>  <color=#{victimHex}>{clip.Meta.VictimName}</color> <color=#9AA4B2>(SELF-KO)</color>";
             else if (clip.Meta.IsHazardOrRingOut)
-                eventString = $"<color=#{killerHex}>{clip.Meta.PrimaryBannerTitle}</color>  <color=#{victimHex}>{clip.Meta.VictimName}</color> <color=#9AA4B2>RING-OUT</color>";
+                eventString = $"<color=#{accentHex}>{clip.Meta.PrimaryBannerTitle}</color>  <color=#{victimHex}>{clip.Meta.VictimName}</color> <color=#9AA4B2>RING-OUT</color>";
             else
-                eventString = $"<color=#{killerHex}>{clip.Meta.PrimaryBannerTitle}</color>   <color=#{killerNameHex}>{clip.Meta.KillerName}</color> <color=#8A95A8>▸</color> <color=#{victimHex}>{clip.Meta.VictimName}</color>";
+                eventString = $"<color=#{accentHex}>{clip.Meta.PrimaryBannerTitle}</color>   <color=#{killerNameHex}>{clip.Meta.KillerName}</color> <color=#8A95A8>▸</color> <color=#{victimHex}>{clip.Meta.VictimName}</color>";
 
             // The width leaves 130 px at the right for the speed label and the close button.
             GUI.Label(new Rect(titleX, header.y + 1f, header.width - 130f, header.height), eventString, _styleTitle);
@@ -348,10 +348,10 @@ namespace KillCam
                 after = footer.yMax;
             }
 
-            Rect footerRect = new Rect(win.x + pad, after, videoW, controlH);
+            Rect controlRect = new Rect(win.x + pad, after, videoW, controlH);
             GUI.color = new Color(1f, 1f, 1f, a);
-            GUI.DrawTexture(footerRect, _texControlBg);
-            DrawScrubberAndControls(footerRect, clip, isTheater, accent);
+            GUI.DrawTexture(controlRect, _texControlBg);
+            DrawScrubberAndControls(controlRect, clip, isTheater, accent);
 
             GUI.color = prevColor;
         }
@@ -453,10 +453,10 @@ namespace KillCam
         /// Draws the progress bar from back to front: track, impact hot zone, progress fill, impact
         /// marker, then thumb. It then handles mouse input on the bar and lays out the button row.
         /// </summary>
-        private void DrawScrubberAndControls(Rect footerRect, ReplayClip clip, bool isTheater, Color accent)
+        private void DrawScrubberAndControls(Rect controlRect, ReplayClip clip, bool isTheater, Color accent)
         {
             float scrubberH = 10f;
-            Rect scrubRect = new Rect(footerRect.x + 8f, footerRect.y + 5f, footerRect.width - 16f, scrubberH);
+            Rect scrubRect = new Rect(controlRect.x + 8f, controlRect.y + 5f, controlRect.width - 16f, scrubberH);
             // The hit area reaches 4 px above and below the 10 px bar, making the bar easier to
             // grab.
             Rect scrubHitArea = new Rect(scrubRect.x, scrubRect.y - 4f, scrubRect.width, scrubberH + 8f);
@@ -531,10 +531,10 @@ namespace KillCam
             float rowY = scrubRect.yMax + 4f;
             // The row fills what remains of the control area below the bar, with a 20 px minimum.
             // Theater gives 46−22 = 24 px, and PiP's 38−22 = 16 is raised to 20.
-            float rowH = Mathf.Max(20f, footerRect.yMax - rowY - 3f);
+            float rowH = Mathf.Max(20f, controlRect.yMax - rowY - 3f);
             // The left-hand buttons advance cursorX rightward. After them cursorX restarts at the
             // right edge and steps leftward.
-            float cursorX = footerRect.x + 8f;
+            float cursorX = controlRect.x + 8f;
 
             _styleBtn.fontSize = isTheater ? 11 : 10;
 
@@ -557,7 +557,7 @@ namespace KillCam
                 _ctrl.ToggleViewMode();
             // At PiP's 290 px minimum width the left group ends 170 px in and the GIF button
             // starts 112 px from the right, leaving an 8 px gap between them.
-            cursorX = footerRect.xMax - 8f;
+            cursorX = controlRect.xMax - 8f;
 
             // Right-aligned: OPT, PNG (Theater only), GIF.
             float optW = isTheater ? 34f : 28f;
