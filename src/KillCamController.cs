@@ -610,7 +610,7 @@ namespace KillCam
             if (Exporter.SaveCurrentFramePng(ActiveClip, idx, out string outPath, out string error))
             {
                 Audio.PlayShutterCue(Config);
-                ShowToast($"Saved PNG frame to KillCam_Clips/", false, true);
+                ShowToast("Saved PNG frame to KillCam_Clips/", false, true);
             }
             else
             {

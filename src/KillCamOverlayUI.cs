@@ -320,8 +320,7 @@ namespace KillCam
             // They are hidden while paused.
             if (nearImpact && !_ctrl.IsPaused)
             {
-                float borderA = 0.4f * a;
-                GUI.color = new Color(1f, 0.22f, 0.24f, borderA);
+                GUI.color = new Color(1f, 0.22f, 0.24f, 0.4f * a);
                 GUI.DrawTexture(new Rect(videoRect.x, videoRect.y, videoRect.width, 3f), _texWhite);
                 GUI.DrawTexture(new Rect(videoRect.x, videoRect.yMax - 3f, videoRect.width, 3f), _texWhite);
             }
@@ -484,7 +483,7 @@ namespace KillCam
 
             // Maps the frame cursor to 0–1 over the last frame index, so cursor 45 in a 91-frame
             // clip gives 0.5. A single-frame clip stays at 0, avoiding a division by zero.
-            float normCursor = clip.FrameCount <= 1 ? 0f : Mathf.Clamp01((float)_ctrl.PlaybackCursor / (clip.FrameCount - 1));
+            float normCursor = clip.FrameCount <= 1 ? 0f : Mathf.Clamp01(_ctrl.PlaybackCursor / (clip.FrameCount - 1));
 
             GUI.color = new Color(accent.r, accent.g, accent.b, a);
             GUI.DrawTexture(new Rect(scrubRect.x, scrubRect.y, scrubRect.width * normCursor, scrubberH), _texWhite);

@@ -229,7 +229,7 @@ namespace KillCam
                 if (_hhPlayerField != null)
                 {
                     Player p = _hhPlayerField.GetValue(hh) as Player;
-                    if (p != null && p != null)
+                    if (p != null)
                     {
                         return p;
                     }
@@ -238,7 +238,7 @@ namespace KillCam
                 if (_hhDataField != null)
                 {
                     CharacterData d = _hhDataField.GetValue(hh) as CharacterData;
-                    if (d != null && d != null)
+                    if (d != null)
                     {
                         return d.player;
                     }
@@ -290,7 +290,7 @@ namespace KillCam
                 if (_hhDataField != null)
                 {
                     CharacterData d = _hhDataField.GetValue(hh) as CharacterData;
-                    if (d != null && d != null)
+                    if (d != null)
                     {
                         return d;
                     }
@@ -1090,8 +1090,7 @@ namespace KillCam
                 MethodInfo method = member as MethodInfo;
                 if (method != null && method.GetParameters().Length == 0)
                 {
-                    object result = method.Invoke(target, null);
-                    return Convert.ToInt32(result);
+                    return Convert.ToInt32(method.Invoke(target, null));
                 }
             }
             catch
